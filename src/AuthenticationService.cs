@@ -575,7 +575,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                     }
 
                     var appUser = await _db.RmsUsers
-                        .FindAsync(Guid.Parse(request.Id));
+                        .FindAsync(request.Id);
 
                     if (appUser != null)
                     {

@@ -1,0 +1,39 @@
+using Microsoft.EntityFrameworkCore;
+using RMS.GrpcService.Models;
+
+namespace RMS.GrpcService.Context;
+
+public class AppDbContext : DbContext
+{
+    // Set once by Program at start, for the classes that open their own context.
+    public static string ConnectionString { get; set; } = "";
+
+    public AppDbContext() : base(new DbContextOptionsBuilder<AppDbContext>().UseNpgsql(ConnectionString).Options)
+    {
+    }
+
+    public AppDbContext(DbContextOptions<AppDbContext> options) : base(options)
+    {
+    }
+
+    public DbSet<RmsUser> RmsUsers { get; set; }
+    public DbSet<Building> Buildings { get; set; }
+    public DbSet<Apartment> Apartments { get; set; }
+    public DbSet<RefreshToken> RefreshTokens { get; set; }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        // The first account: it signs in once its default password is reset with ResetPassword.
+        modelBuilder.Entity<RmsUser>().HasData(new RmsUser
+        {
+            Id = "00000000-0000-0000-0000-000000000001",
+            Username = "superadmin",
+            Email = "superadmin@localhost",
+            UserPassword = "superadmin",
+            UserRole = "SuperAdministrator",
+            Dob = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc),
+            IsActive = true,
+            IsDefaultPassword = true
+        });
+    }
+}

@@ -1,0 +1,7 @@
+namespace RMS.GrpcService.Models;
+
+public class Building
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+}
