@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using RMS.GrpcService.DbModels;
 using RMS.GrpcService.Models;
 
 namespace RMS.GrpcService.Context;
@@ -20,6 +21,10 @@ public class AppDbContext : DbContext
     public DbSet<Building> Buildings { get; set; }
     public DbSet<Apartment> Apartments { get; set; }
     public DbSet<RefreshToken> RefreshTokens { get; set; }
+    public DbSet<DocBanner> DocBanners { get; set; }
+    public DbSet<Facility> Facilities { get; set; }
+    public DbSet<FacilityBooking> FacilityBookings { get; set; }
+    public DbSet<Inquiry> Inquiries { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

@@ -1,6 +1,6 @@
 namespace RMS.Utility.Constants;
 
-public static class UserRoles
+public class UserRoles
 {
     public const string SuperAdministrator = "SuperAdministrator";
     public const string Administrator = "Administrator";
