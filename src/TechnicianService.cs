@@ -15,6 +15,7 @@ using RMS.GrpcService.Entities;
 using RMS.Utility.Common;
 using RMS.Utility.Constants;
 using RMS.Utility.Enums;
+using RMS.Utility.Helper;
 using RMS.Utility.Models;
 
 namespace RMS.GrpcService.Services
@@ -22,7 +23,9 @@ namespace RMS.GrpcService.Services
     public class TechnicianService : RpcTechnician.RpcTechnicianBase
     {        
 
-        public TechnicianService(AppDbContext db, AuthConfig authConfig) { }
+        private readonly AppDbContext _db;
+
+        public TechnicianService(AppDbContext db, AuthConfig authConfig) { _db = db; }
 
         /// <summary>
         /// Removing Technician from this list would leave technicians unable to call any status
@@ -31,9 +34,14 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechnicianResponse> StatusUpdateTechnician(TechnicianRequest request, ServerCallContext context)
         {
-            var response = new TechnicianResponse();
-
-            return response;
+            var technician = await _db.Technicians.FindAsync(request.Id);
+            if (technician == null)
+                return new TechnicianResponse { Id = request.Id, Message = "Technician not found." };
+            if (!Enum.IsDefined(typeof(TechnicianStatus), request.Status))
+                return new TechnicianResponse { Id = request.Id, Message = "Unknown technician status." };
+            technician.Status = request.Status;
+            await _db.SaveChangesAsync();
+            return new TechnicianResponse { Id = technician.Id, IsSuccess = true, Message = "Technician status updated." };
         }
 
         /// <summary>
@@ -43,34 +51,29 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechniciansList> GetPendingTechnicianById(TechnicianLookupModel request, ServerCallContext context)
         {
-            var list = new TechniciansList();          
-
-            return list;
+            return await List(t => t.Status == (int)TechnicianStatus.Pending && (request.ResidenceId == 0 || t.ResidenceId == request.ResidenceId));
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechniciansList> GetActiveTechnicianById(TechnicianLookupModel request, ServerCallContext context)
         {
-            var list = new TechniciansList();          
-
-            return list;
+            return await List(t => t.Status == (int)TechnicianStatus.Active && (request.ResidenceId == 0 || t.ResidenceId == request.ResidenceId));
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechniciansList> GetCompleteTechnicianById(TechnicianLookupModel request, ServerCallContext context)
         {
-            var list = new TechniciansList();
-         
-            return list;
+            return await List(t => t.Status == (int)TechnicianStatus.Complete && (request.ResidenceId == 0 || t.ResidenceId == request.ResidenceId));
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianResponse> InsertTechnician(TechnicianRequest request, ServerCallContext context)
         {
-
-            var response = new TechnicianResponse();
-
-            return response;
+            var technician = new Technician { Status = (int)TechnicianStatus.Pending };
+            await Fill(technician, request);
+            _db.Technicians.Add(technician);
+            await _db.SaveChangesAsync();
+            return new TechnicianResponse { Id = technician.Id, IsSuccess = true, Message = "Technician saved." };
         }
 
         /// <summary>
@@ -80,10 +83,12 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
         public override async Task<TechnicianResponse> UpdateTechnician(TechnicianRequest request, ServerCallContext context)
         {
-
-            var response = new TechnicianResponse();
-
-            return response;
+            var technician = await _db.Technicians.FindAsync(request.Id);
+            if (technician == null)
+                return new TechnicianResponse { Id = request.Id, Message = "Technician not found." };
+            await Fill(technician, request);
+            await _db.SaveChangesAsync();
+            return new TechnicianResponse { Id = technician.Id, IsSuccess = true, Message = "Technician updated." };
         }
 
         /// <summary>
@@ -94,25 +99,23 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianDocsModel> ViewTechnicianById(TechnicianLookupModel request, ServerCallContext context)
         {
-            var list = new TechnicianDocsModel();
-           
-            return list;
+            var technician = await _db.Technicians.Include(t => t.Documents).FirstOrDefaultAsync(t => t.Id == request.Id);
+            if (technician == null)
+                return new TechnicianDocsModel();
+            return new TechnicianDocsModel { Technician = ToMessage(technician), Documents = { await Documents(technician) } };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianRequest> GetTechnicianById(TechnicianLookupModel request, ServerCallContext context)
         {
-            var list = new TechnicianRequest();           
-
-            return list;
+            var technician = await _db.Technicians.FindAsync(request.Id);
+            return technician == null ? new TechnicianRequest() : ToMessage(technician);
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechniciansList> GetAllTechnicians(Empty request, ServerCallContext context)
         {
-            var list = new TechniciansList();          
-
-            return list;
+            return await List(t => true);
         }
 
         /// <summary>
@@ -122,18 +125,26 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechniciansList> GetAllTechniciansFilter(TechnicianRequest request, ServerCallContext context)
         {
-            var list = new TechniciansList();
-
-            return list;
+            var technicians = _db.Technicians.AsQueryable();
+            if (request.AccountId != "") technicians = technicians.Where(t => t.AccountId == request.AccountId);
+            if (request.ResidenceId > 0) technicians = technicians.Where(t => t.ResidenceId == request.ResidenceId);
+            if (request.Name != "") technicians = technicians.Where(t => t.Name.Contains(request.Name));
+            if (request.Phone != "") technicians = technicians.Where(t => t.Phone == request.Phone);
+            if (request.Skill != "") technicians = technicians.Where(t => t.Skill == request.Skill);
+            if (request.Status > 0) technicians = technicians.Where(t => t.Status == request.Status);
+            return new TechniciansList { Technicians = { (await technicians.OrderBy(t => t.Id).ToListAsync()).Select(ToMessage) } };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianResponse> DeleteTechnician(TechnicianLookupModel request, ServerCallContext context)
         {
-
-            var response = new TechnicianResponse();
-
-            return response;
+            var technician = await _db.Technicians.Include(t => t.Documents).FirstOrDefaultAsync(t => t.Id == request.Id);
+            if (technician == null)
+                return new TechnicianResponse { Id = request.Id, Message = "Technician not found." };
+            _db.TechnicianDocuments.RemoveRange(technician.Documents);
+            _db.Technicians.Remove(technician);
+            await _db.SaveChangesAsync();
+            return new TechnicianResponse { Id = request.Id, IsSuccess = true, Message = "Technician deleted." };
         }
 
         /// <summary>
@@ -143,10 +154,12 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
         public override async Task<TechnicianResponse> DeleteTechnicianDocument(TechnicianLookupModel request, ServerCallContext context)
         {
-
-            var response = new TechnicianResponse();
-
-            return response;
+            var document = await _db.TechnicianDocuments.FindAsync(request.Id);
+            if (document == null)
+                return new TechnicianResponse { Id = request.Id, Message = "Document not found." };
+            _db.TechnicianDocuments.Remove(document);
+            await _db.SaveChangesAsync();
+            return new TechnicianResponse { Id = request.Id, IsSuccess = true, Message = "Document deleted." };
         }
 
         /// <summary>
@@ -156,17 +169,66 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechnicianImageResponse> GetTechnicianImageByAccountId(TechnicianImageRequest request, ServerCallContext context)
         {
-            var response = new TechnicianImageResponse();
-
-            return response;
+            var technician = await _db.Technicians.FirstOrDefaultAsync(t => t.AccountId == request.AccountId);
+            if (technician == null)
+                return new TechnicianImageResponse();
+            return new TechnicianImageResponse { FileName = technician.PhotoName, Content = await StoredFile.ReadAsync(technician.PhotoPath) };
         }
 
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,Technician")]
         public override async Task<TechnicianImageResponse> GetTechnicianDocByAccountId(TechnicianImageRequest request, ServerCallContext context)
         {
-            var response = new TechnicianImageResponse();
-
-            return response;
+            var technician = await _db.Technicians.Include(t => t.Documents).FirstOrDefaultAsync(t => t.AccountId == request.AccountId);
+            if (technician == null)
+                return new TechnicianImageResponse();
+            return new TechnicianImageResponse { Documents = { await Documents(technician) } };
         }
+
+        private async Task<TechniciansList> List(System.Linq.Expressions.Expression<Func<Technician, bool>> filter)
+        {
+            var technicians = await _db.Technicians.Where(filter).OrderBy(t => t.Id).ToListAsync();
+            return new TechniciansList { Technicians = { technicians.Select(ToMessage) } };
+        }
+
+        // Sets the fields sent; the photo and any new documents are stored under the upload folder.
+        private static async Task Fill(Technician technician, TechnicianRequest request)
+        {
+            technician.AccountId = request.AccountId;
+            technician.ResidenceId = request.ResidenceId;
+            technician.Name = request.Name;
+            technician.Phone = request.Phone;
+            technician.Skill = request.Skill;
+            if (request.Photo.Length > 0)
+            {
+                technician.PhotoName = request.PhotoName;
+                technician.PhotoPath = await FileHelper.SaveAsync("technicians", request.PhotoName, request.Photo.ToByteArray());
+            }
+            foreach (var document in request.Documents)
+                technician.Documents.Add(new TechnicianDocument
+                {
+                    DocName = document.DocName,
+                    DocPath = await FileHelper.SaveAsync("technicians", document.DocName, document.Content.ToByteArray())
+                });
+        }
+
+        private static async Task<List<TechnicianDoc>> Documents(Technician technician)
+        {
+            var documents = new List<TechnicianDoc>();
+            foreach (var document in technician.Documents.OrderBy(d => d.Id))
+                documents.Add(new TechnicianDoc { Id = document.Id, DocName = document.DocName, Content = await StoredFile.ReadAsync(document.DocPath) });
+            return documents;
+        }
+
+        private static TechnicianRequest ToMessage(Technician technician) => new()
+        {
+            Id = technician.Id,
+            AccountId = technician.AccountId,
+            ResidenceId = technician.ResidenceId,
+            Name = technician.Name,
+            Phone = technician.Phone,
+            Skill = technician.Skill,
+            Status = technician.Status,
+            PhotoName = technician.PhotoName
+        };
     }
 }

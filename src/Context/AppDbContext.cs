@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.DbModels;
+using RMS.GrpcService.Entities;
 using RMS.GrpcService.Models;
 
 namespace RMS.GrpcService.Context;
@@ -25,6 +26,9 @@ public class AppDbContext : DbContext
     public DbSet<Facility> Facilities { get; set; }
     public DbSet<FacilityBooking> FacilityBookings { get; set; }
     public DbSet<Inquiry> Inquiries { get; set; }
+    public DbSet<Slot> Slots { get; set; }
+    public DbSet<Technician> Technicians { get; set; }
+    public DbSet<TechnicianDocument> TechnicianDocuments { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

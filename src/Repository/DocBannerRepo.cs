@@ -1,8 +1,8 @@
-using Google.Protobuf;
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
 using RMS.GrpcService.DbModels;
+using RMS.Utility.Common;
 using RMS.Utility.Helper;
 using RMS.Utility.Models;
 
@@ -53,7 +53,7 @@ namespace RMS.GrpcService.Repository
             {
                 Id = banner.Id,
                 DocName = banner.DocName,
-                DocContent = ByteString.CopyFrom(await FileHelper.ReadAsync(banner.DocPath))
+                DocContent = await StoredFile.ReadAsync(banner.DocPath)
             };
         }
 
