@@ -37,14 +37,7 @@ public class AuthenticationTests(ServerFixture server)
     [Fact]
     public void AppSignInsGiveTheirRoles()
     {
-        int buildingId;
-        using (var db = Db())
-        {
-            var building = new Building { Name = "Tower A" };
-            db.Buildings.Add(building);
-            db.SaveChanges();
-            buildingId = building.Id;
-        }
+        var buildingId = AddBuilding("Tower A");
         AddUser("guard", u => u.IsGuardUser = true, buildingId);
         AddUser("worker", null, buildingId);
         AddUser("resident", u => u.IsInhabitant = true, buildingId);

@@ -67,6 +67,15 @@ public class ServerFixture : IDisposable
         return user;
     }
 
+    public static int AddBuilding(string name)
+    {
+        using var db = Db();
+        var building = new Building { Name = name };
+        db.Buildings.Add(building);
+        db.SaveChanges();
+        return building.Id;
+    }
+
     public void Dispose()
     {
         Channel.Dispose();

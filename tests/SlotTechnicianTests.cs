@@ -1,7 +1,6 @@
 using Google.Protobuf;
 using Grpc.Core;
 using RMS.GrpcService;
-using RMS.GrpcService.Models;
 using Xunit;
 using static RMS.GrpcService.Tests.ServerFixture;
 
@@ -112,14 +111,7 @@ public class SlotTechnicianTests(ServerFixture server)
     [Fact]
     public void TechnicianRoleMayUpdateStatusButNotRegister()
     {
-        int buildingId;
-        using (var db = Db())
-        {
-            var building = new Building { Name = "Tower T" };
-            db.Buildings.Add(building);
-            db.SaveChanges();
-            buildingId = building.Id;
-        }
+        var buildingId = AddBuilding("Tower T");
         AddUser("repair-worker", null, buildingId);
         var token = server.Auth.AppWorkerAuthenticate(new AuthenticationRequest
             { Username = "repair-worker", EncHashPassword = Password, BuildingName = "Tower T", TokenValue = "d", DeviceType = "android" }).Token;
