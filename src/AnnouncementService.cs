@@ -49,6 +49,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
                 Description = StringExtension.ToGzip(request.Description),
                 UpdatedDate = DateTime.UtcNow,
                 UpdatedBy = request.UserId,
+                CreatedBy = request.UserId,
             };
             
             await _db.Announcements.AddAsync(announcement);
@@ -306,7 +307,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
                 AnnouncementDocsRes ann = new()
                 {
                     AnnouncementDocId = annDoc.items.UniqueFileName,
-                    AnnouncementDocContent = await System.IO.File.ReadAllBytesAsync(annDoc.items.FilePath),
+                    AnnouncementDocContent = Google.Protobuf.ByteString.CopyFrom(await System.IO.File.ReadAllBytesAsync(annDoc.items.FilePath)),
                     AnnouncementDocName = $"{annDoc.items.FileName}{Path.GetExtension(annDoc.items.FilePath)}"
                 };
 

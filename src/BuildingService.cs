@@ -26,6 +26,7 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
         {
             OwnerId = new Guid(request.OwnerId),
             IsActualOwner = string.IsNullOrEmpty(request.ActualOwnerId),
+            ActualOwnerId = !string.IsNullOrEmpty(request.ActualOwnerId) ? Guid.Parse(request.ActualOwnerId) : null,
             Name = request.Name,
             Code = request.Code,
             Address = request.Address,
@@ -74,6 +75,7 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
         {
             building.OwnerId = new Guid(request.OwnerId);
             building.IsActualOwner = string.IsNullOrEmpty(request.ActualOwnerId);
+            building.ActualOwnerId = !string.IsNullOrEmpty(request.ActualOwnerId) ? Guid.Parse(request.ActualOwnerId) : null;
             building.Name = request.Name;
             building.Code = request.Code;
             building.Address = request.Address;

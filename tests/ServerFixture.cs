@@ -70,10 +70,19 @@ public class ServerFixture : IDisposable
     public static int AddBuilding(string name)
     {
         using var db = Db();
-        var building = new Building { Name = name };
+        var building = new Building { Name = name, OwnerId = AddOwner($"Owner of {name}"), IsActualOwner = true };
         db.Buildings.Add(building);
         db.SaveChanges();
         return building.Id;
+    }
+
+    public static Guid AddOwner(string name)
+    {
+        using var db = Db();
+        var owner = new Owner { Id = Guid.NewGuid(), Name = name };
+        db.Owners.Add(owner);
+        db.SaveChanges();
+        return owner.Id;
     }
 
     public void Dispose()

@@ -22,6 +22,10 @@ public class AppDbContext : DbContext
     public DbSet<Building> Buildings { get; set; }
     public DbSet<Apartment> Apartments { get; set; }
     public DbSet<RefreshToken> RefreshTokens { get; set; }
+    public DbSet<Announcement> Announcements { get; set; }
+    public DbSet<AnnouncementDocument> AnnouncementDocuments { get; set; }
+    public DbSet<Owner> Owners { get; set; }
+    public DbSet<Company> Companies { get; set; }
     public DbSet<DocBanner> DocBanners { get; set; }
     public DbSet<Facility> Facilities { get; set; }
     public DbSet<FacilityBooking> FacilityBookings { get; set; }
@@ -32,6 +36,9 @@ public class AppDbContext : DbContext
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        // A deleted announcement leaves every query.
+        modelBuilder.Entity<Announcement>().HasQueryFilter(x => !x.IsDeleted);
+
         // The first account: it signs in once its default password is reset with ResetPassword.
         modelBuilder.Entity<RmsUser>().HasData(new RmsUser
         {

@@ -1,0 +1,7 @@
+namespace RMS.GrpcService.Models;
+
+public class Company
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = "";
+}
