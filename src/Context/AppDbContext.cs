@@ -33,6 +33,11 @@ public class AppDbContext : DbContext
     public DbSet<Slot> Slots { get; set; }
     public DbSet<Technician> Technicians { get; set; }
     public DbSet<TechnicianDocument> TechnicianDocuments { get; set; }
+    public DbSet<Management> Managements { get; set; }
+    public DbSet<Panic> Panics { get; set; }
+    public DbSet<SerProvider> SerProviders { get; set; }
+    public DbSet<Residence> Residences { get; set; }
+    public DbSet<Parking> Parkings { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
