@@ -149,7 +149,7 @@ public partial class UserService : RpcUser.RpcUserBase
             }
             try
             {
-                TbUser? tbUserItem = _db.TbUsers
+                TbUser? tbUserItem = _db.TbUsers.AsNoTracking()
                                         .Where(i => i.UserId == request.UserId)
                                         .FirstOrDefault();
                 if (tbUserItem is null)

@@ -38,11 +38,28 @@ public class AppDbContext : DbContext
     public DbSet<SerProvider> SerProviders { get; set; }
     public DbSet<Residence> Residences { get; set; }
     public DbSet<Parking> Parkings { get; set; }
+    public DbSet<TbUser> TbUsers { get; set; }
+    public DbSet<TblUserLogin> TblUserLogins { get; set; }
+    public DbSet<TblUserRole> TblUserRoles { get; set; }
+    public DbSet<TbUnit> TbUnits { get; set; }
+    public DbSet<TbTowerBlock> TbTowerBlocks { get; set; }
+    public DbSet<TbUnitType> TbUnitTypes { get; set; }
+    public DbSet<TbUnitGr> TbUnitGrs { get; set; }
+    public DbSet<TbResidence> TbResidences { get; set; }
+    public DbSet<TbMedia> TbMedia { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         // A deleted announcement leaves every query.
         modelBuilder.Entity<Announcement>().HasQueryFilter(x => !x.IsDeleted);
+
+        modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia).WithMany().HasForeignKey(x => x.Nidfile);
+        modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia1).WithMany().HasForeignKey(x => x.PassportFile);
+        modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia2).WithMany().HasForeignKey(x => x.TinFile);
+        modelBuilder.Entity<TbUnit>().HasOne(x => x.Owner).WithMany().HasForeignKey(x => x.OwnerId);
+        modelBuilder.Entity<TbUnit>().HasOne(x => x.Tenant).WithMany().HasForeignKey(x => x.TenantId);
+        // Units are stamped with local and with UTC times; the database keeps UTC.
+        modelBuilder.Entity<TbUnit>().Property(x => x.InactiveTime).HasConversion(x => x.ToUniversalTime(), x => x);
 
         // The first account: it signs in once its default password is reset with ResetPassword.
         modelBuilder.Entity<RmsUser>().HasData(new RmsUser
