@@ -47,6 +47,12 @@ public class AppDbContext : DbContext
     public DbSet<TbUnitGr> TbUnitGrs { get; set; }
     public DbSet<TbResidence> TbResidences { get; set; }
     public DbSet<TbMedia> TbMedia { get; set; }
+    public DbSet<CheckpointVisitModel> CheckpointVisits { get; set; }
+    public DbSet<CommiteeModel> Commitees { get; set; }
+    public DbSet<ResidencesModel> CommiteeResidences { get; set; }
+    public DbSet<ComplaintModel> Complaints { get; set; }
+    public DbSet<ComplaintDocAttachments> ComplaintAttachments { get; set; }
+    public DbSet<ComplaintDocComment> ComplaintComments { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
@@ -60,6 +66,14 @@ public class AppDbContext : DbContext
         modelBuilder.Entity<TbUnit>().HasOne(x => x.Tenant).WithMany().HasForeignKey(x => x.TenantId);
         // Units are stamped with local and with UTC times; the database keeps UTC.
         modelBuilder.Entity<TbUnit>().Property(x => x.InactiveTime).HasConversion(x => x.ToUniversalTime(), x => x);
+
+        // A committee's sections, members and residences, and a complaint's documents, go with it.
+        modelBuilder.Entity<CommiteeModel>().HasMany(x => x.CommiteeSectionMembers).WithOne().IsRequired().OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<CommiteeModel>().HasMany(x => x.Residences).WithOne().IsRequired().OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<CommiteeSectionModel>().HasMany(x => x.Members).WithOne().IsRequired().OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<ComplaintDocAttachments>().HasOne(x => x.ComplaintId).WithMany().IsRequired().OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<ComplaintDocComment>().HasOne(x => x.ComplaintId).WithMany().IsRequired().OnDelete(DeleteBehavior.Cascade);
+        modelBuilder.Entity<ComplaintDocComment>().Ignore(x => x.MaterialName).Ignore(x => x.AccountName).Ignore(x => x.AccountType);
 
         // The first account: it signs in once its default password is reset with ResetPassword.
         modelBuilder.Entity<RmsUser>().HasData(new RmsUser
