@@ -584,14 +584,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                             new(ClaimTypes.Name, appUser.Username),
                             new(ClaimTypes.Email, appUser.Email),
                             new(ClaimTypes.NameIdentifier, appUser.Id.ToString()),
-                            new(ClaimTypes.Role,
-                                appUser.IsActive
-                                    ? appUser.IsInhabitant
-                                        ? UserRoles.InhabitantUser
-                                        : appUser.IsGuardUser
-                                            ? UserRoles.GuardUser
-                                            : UserRoles.WorkerUser
-                                    : UserRoles.InActiveAppUser),
+                            new(ClaimTypes.Role, appUser.IsActive ? appUser.UserRole : UserRoles.WebInActiveAppUser),
                             new(ClaimTypes.GroupSid, appUser.BuildingId.ToString()),
                             new(ClaimTypes.UserData, appUser.IsLead.ToString())
                         };

@@ -102,11 +102,14 @@ public sealed partial class ComplaintModel
         return count > 0 ? ResultModel.Success() : ResultModel.NothingFound();
     }
 
-    // Newest first, with the names of the filing accounts.
+    // Newest first, with the names of the filing accounts and of the images.
     private static async Task<List<ComplaintModel>> LoadAsync(AppDbContext db, IQueryable<ComplaintModel> query, int? maxResults = null)
     {
         var rows = await query.OrderByDescending(x => x.CreatedTime).Take(maxResults ?? AppConstants.DefaultMaxResult).ToListAsync();
         var accounts = await AccountModel.FindAsync(db, rows.Select(x => x.TransId));
+        var mediaIds = rows.Select(x => x.ImageId).ToList();
+        var media = await db.TbMedia.Where(x => mediaIds.Contains(x.MediaId)).ToDictionaryAsync(x => x.MediaId, x => x.ServerMediaName);
+        rows.ForEach(x => x.ImageName = media.GetValueOrDefault(x.ImageId ?? ""));
         foreach (var row in rows.Where(x => accounts.ContainsKey(x.TransId!)))
         {
             row.CreatedByName = accounts[row.TransId!].Name;

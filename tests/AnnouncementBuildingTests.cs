@@ -123,10 +123,8 @@ public class AnnouncementBuildingTests(ServerFixture server)
         Assert.Equal(("Real landlord", "Facility Co"), (listed.OwnerName, listed.CompanyName));
 
         Assert.True(Buildings.DeleteBuilding(new BuildingLookupModel { Id = id, UserId = "u" }, Admin).IsSuccess);
-        using (var db = Db())
-            Assert.True(db.Buildings.Find(id)!.IsDeleted);
-
-        Assert.Equal("", Buildings.GetBuildingById(new BuildingLookupModel { Id = -1 }, Admin).Name);
+        Assert.DoesNotContain(Buildings.GetAllBuildings(new Empty(), Admin).Buildings, b => b.Id == id);
+        Assert.Equal("", Buildings.GetBuildingById(new BuildingLookupModel { Id = id }, Admin).Name);
         Assert.False(Buildings.UpdateBuilding(new BuildingRequest { Id = -1, OwnerId = owner }, Admin).IsSuccess);
     }
 }

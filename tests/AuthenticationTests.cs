@@ -64,12 +64,12 @@ public class AuthenticationTests(ServerFixture server)
     [Fact]
     public void RefreshTokenRenewsOnlyALiveToken()
     {
-        var user = AddUser("refresher");
+        var user = AddUser("refresher", u => u.UserRole = "Administrator");
         var signIn = server.Auth.Authenticate(new AuthenticationRequest { Username = "refresher", EncHashPassword = Password });
 
         var renewed = server.Auth.RefreshToken(new AuthenticationRequest { Id = user.Id, RefreshToken = signIn.RefreshToken });
         Assert.True(renewed.IsSuccess, renewed.Message);
-        Assert.Equal("Technician", RoleOf(renewed.Token));
+        Assert.Equal("Administrator", RoleOf(renewed.Token));
         Assert.NotEqual(signIn.RefreshToken, renewed.RefreshToken);
 
         var unknown = server.Auth.RefreshToken(new AuthenticationRequest { Id = user.Id, RefreshToken = "unknown" });

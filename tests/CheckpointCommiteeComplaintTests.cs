@@ -145,10 +145,15 @@ public class CheckpointCommiteeComplaintTests(ServerFixture server)
     public void ComplaintsAreNumberedKeepTheirDocumentsAndAreDeleted()
     {
         var resident = AddResident("res-complaints", "Chen");
+        using (var db = Db())
+        {
+            db.TbMedia.Add(new TbMedia { MediaId = "complaint-photo", FolderPath = "media", ServerMediaName = "hall.jpg" });
+            db.SaveChanges();
+        }
         var before = Complaints.GetAllComplaints(new ResComplaintLookupModel(), Admin).Complaints.Count;
         Assert.True(Complaints.InsertComplaint(NewComplaint(resident.Account, "Hall light"), Admin).IsSuccess);
         var stored = Complaints.GetFiltterAllComplaints(new ComplaintRequest { Title = "Hall light" }, Admin).Complaints.Single();
-        Assert.Equal(($"CN{DateTime.UtcNow.Year}{before + 1}", before > 0 ? "Open" : "Null"), (stored.ComplaintNo, stored.StatusValueId));
+        Assert.Equal(($"CN{DateTime.UtcNow.Year}{before + 1}", before > 0 ? "Open" : "Null", "hall.jpg"), (stored.ComplaintNo, stored.StatusValueId, stored.ImageName));
 
         var read = Complaints.GetComplaintById(new ComplaintLookupModel { Id = Enc(stored.Id) }, Admin);
         Assert.Equal(("file-1", "Since Monday", "Chen"), (read.Attachments.Single().FileId, read.Comments.Single().Comment, read.Comments.Single().AccountName));

@@ -56,12 +56,14 @@ public class AppDbContext : DbContext
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        // A deleted announcement leaves every query.
+        // A deleted announcement or building leaves every query.
         modelBuilder.Entity<Announcement>().HasQueryFilter(x => !x.IsDeleted);
+        modelBuilder.Entity<Building>().HasQueryFilter(x => !x.IsDeleted);
 
         modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia).WithMany().HasForeignKey(x => x.Nidfile);
         modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia1).WithMany().HasForeignKey(x => x.PassportFile);
         modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia2).WithMany().HasForeignKey(x => x.TinFile);
+        modelBuilder.Entity<TbUnitType>().HasOne(x => x.TbMedia).WithMany().HasForeignKey(x => x.MediaId);
         modelBuilder.Entity<TbUnit>().HasOne(x => x.Owner).WithMany().HasForeignKey(x => x.OwnerId);
         modelBuilder.Entity<TbUnit>().HasOne(x => x.Tenant).WithMany().HasForeignKey(x => x.TenantId);
         // Units are stamped with local and with UTC times; the database keeps UTC.
