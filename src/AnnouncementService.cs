@@ -4,10 +4,12 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
 using RMS.GrpcService.Extensions;
+using RMS.GrpcService.Helper;
 using RMS.GrpcService.Models;
 using RMS.Utility.Constants;
 using RMS.Utility.Logs;
 using RMS.Utility.Models;
+using System.Security.Claims;
 
 namespace RMS.GrpcService.Services;
 
@@ -96,6 +98,16 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
             }
 
             Announcement? announcement = await _db.Announcements.FindAsync(request.Id);
+            if (announcement == null ||
+                !AuthHelper.IsAdminOr(context, ClaimTypes.NameIdentifier, announcement.CreatedBy))
+            {
+                annTypeResponse = new AnnouncementResponse
+                {
+                    IsSuccess = false,
+                    Message = "Announcement not found."
+                };
+                return annTypeResponse;
+            }
 
             if (announcement != null)
             {

@@ -42,7 +42,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                                BuildingName = building.Name
                            }).FirstOrDefault();
 
-            if (appUser == null || appUser.rmsUsers.UserPassword != request.EncHashPassword)
+            if (appUser == null || !appUser.rmsUsers.IsPassword(request.EncHashPassword))
             {
                 authResponse = new AppAuthenticationResponse
                 {
@@ -152,7 +152,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                                rmsUser, BuildingName = building.Name
                            }).FirstOrDefault();
 
-            if (appUser == null || appUser.rmsUser.UserPassword != request.EncHashPassword)
+            if (appUser == null || !appUser.rmsUser.IsPassword(request.EncHashPassword))
             {
                 authResponse = new AppAuthenticationResponse
                 {
@@ -255,7 +255,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                                rmsUser, BuildingName = building.Name
                            }).FirstOrDefault();
 
-            if (appUser == null || appUser.rmsUser.UserPassword != request.EncHashPassword)
+            if (appUser == null || !appUser.rmsUser.IsPassword(request.EncHashPassword))
             {
                 authResponse = new AppAuthenticationResponse
                 {
@@ -354,7 +354,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                 .Where(x => x.Username == request.Username)
                 .FirstOrDefaultAsync();
 
-            if (appUser == null || appUser.UserPassword != request.EncHashPassword)
+            if (appUser == null || !appUser.IsPassword(request.EncHashPassword))
             {
                 authResponse = new AuthenticationResponse
                 {
@@ -474,7 +474,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                 return forgotPasswordResponse;
             }
 
-            obj.UserPassword = request.NewEncPassword;
+            obj.UserPassword = RmsUser.HashPassword(request.NewEncPassword);
             obj.IsDefaultPassword = false;
             obj.UpdatedBy = obj.Id;
             obj.UpdatedDate = DateTime.UtcNow;
@@ -512,7 +512,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
                 .Where(x => x.Id == request.Id)
                 .FirstOrDefaultAsync();
 
-            if (obj == null || (obj.IsDefaultPassword != true && obj.IsSecQstnReq))
+            if (obj == null || !obj.IsPassword(request.EncHashPassword) || (obj.IsDefaultPassword != true && obj.IsSecQstnReq))
             {
                 authResponse = new ResetPasswordResponse
                     { IsSuccess = false, Message = "Invalid Details." };
@@ -521,7 +521,7 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
 
             obj.SecQuestion = request.SecurityQuestion;
             obj.SecAnswer = request.SecurityAnswer;
-            obj.UserPassword = request.NewEncPassword;
+            obj.UserPassword = RmsUser.HashPassword(request.NewEncPassword);
             obj.IsDefaultPassword = false;
             obj.UpdatedBy = obj.Id;
             obj.UpdatedDate = DateTime.UtcNow;

@@ -88,6 +88,7 @@ public class ManagementService : RpcManagement.RpcManagementBase
     {
         return await new Implementation.ManagementService().GetAllManagementsAsync();
     }
+    [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
     public async override Task<ManagementDocModel> GetManagementDocById(ManagementDocLookUpModel request, ServerCallContext context)
     {
         return await new Implementation.ManagementService().GetManagementDocByIdAndDocTypeAsync(request);

@@ -7,6 +7,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
 using System.Security.Cryptography;
 using System;
+using System.Security.Claims;
+using RMS.GrpcService.Helper;
 
 namespace RMS.GrpcService.Services;
 
@@ -32,6 +34,7 @@ public partial class UserService : RpcUser.RpcUserBase
             }
             try
             {   
+                await using var transaction = await _db.Database.BeginTransactionAsync().ConfigureAwait(false);
                 TbUser newUser = new()
                 {
                     Name = request.UserName,
@@ -119,6 +122,7 @@ public partial class UserService : RpcUser.RpcUserBase
                     }
             }
 
+              await transaction.CommitAsync().ConfigureAwait(false);
               return new UserResponse
               {
                  Result = StaticResource.Success,
@@ -149,6 +153,14 @@ public partial class UserService : RpcUser.RpcUserBase
             }
             try
             {
+                if (!AuthHelper.IsAdminOr(context, ClaimTypes.NameIdentifier, request.UserId.ToString()))
+                {
+                    return new UserResponse
+                    {
+                        Result = StaticResource.Fail,
+                        Message = "SomeThing wrong: Access denied",
+                    };
+                }
                 TbUser? tbUserItem = _db.TbUsers.AsNoTracking()
                                         .Where(i => i.UserId == request.UserId)
                                         .FirstOrDefault();
@@ -183,7 +195,13 @@ public partial class UserService : RpcUser.RpcUserBase
                         DefaultAddress = request.DefaultAddress,
                         Nidfile = request.Nidfile,
                         PassportFile = request.PassportFile,
-                        TinFile = request.TinFile
+                        TinFile = request.TinFile,
+                        NidcopyExpDate = request.NidcopyExpDate.Length > 0 ? Convert.ToDateTime(request.NidcopyExpDate) : null,
+                        PassportCopyExpDate = request.PassportCopyExpDate.Length > 0 ? Convert.ToDateTime(request.PassportCopyExpDate) : null,
+                        TincopyExpDate = request.TincopyExpDate.Length > 0 ? Convert.ToDateTime(request.TincopyExpDate) : null,
+                        PassportCopyExpNotApp = request.PassportCopyExpNotApp,
+                        NidcopyExpNotApp = request.NidcopyExpNotApp,
+                        TincopyExpNotApp = request.TincopyExpNotApp
                         };
 
                         _db.TbUsers.Update(tbUser);
@@ -253,7 +271,11 @@ public override async Task<UserRequest> GetUserById(UserLookupModel request, Ser
                   .FirstOrDefaultAsync()
                   .ConfigureAwait(false);
 
-                return data;
+                return data ?? new UserRequest
+                {
+                    Result = StaticResource.Fail,
+                    Message = "Data with id " + request.UserId + " not found",
+                };
                }
                 catch(Exception ex){
                     return new UserRequest

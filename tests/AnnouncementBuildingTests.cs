@@ -63,6 +63,9 @@ public class AnnouncementBuildingTests(ServerFixture server)
         var byId = Announcements.GetAnnouncementById(new AnnouncementLookupModel { Id = stored.Id }, Admin);
         Assert.Equal("Water back", byId.Title);
         Assert.Equal(["new.pdf"], DocList(byId).Select(d => d.GetProperty("name").GetString()));
+        var user = Bearer(server.SignIn(AddUser("announcement-user").Username, Password));
+        Assert.False(Announcements.UpdateAnnouncement(new AnnouncementRequest(update) { Title = "Not mine" }, user).IsSuccess);
+        Assert.Equal("Water back", Announcements.GetAnnouncementById(new AnnouncementLookupModel { Id = stored.Id }, Admin).Title);
 
         Assert.True(Announcements.InsertAnnouncement(Announcement("ann-3", type: "0"), Admin).IsSuccess);
         Assert.Equal("0", Assert.Single(Announcements.GetNoticeByUserId(new AnnouncementRequest { UserId = "ann-3" }, Admin).Announcements).AnnouncementType);

@@ -21,8 +21,13 @@ public class AuthenticationTests(ServerFixture server)
         Assert.True(ok.IsSuccess);
         Assert.Equal("SuperAdministrator", RoleOf(ok.Token));
         Assert.Equal("Users", ok.UserRole);
+        string stored;
         using (var db = Db())
+        {
             Assert.Equal(ok.Id, db.RefreshTokens.Single(t => t.Token == ok.RefreshToken).UserId);
+            stored = db.RmsUsers.Single(u => u.Id == ok.Id).UserPassword;
+        }
+        Assert.False(server.Auth.Authenticate(new AuthenticationRequest { Username = SeededUsername, EncHashPassword = stored }).IsSuccess);
 
         var wrong = server.Auth.Authenticate(new AuthenticationRequest { Username = SeededUsername, EncHashPassword = "x" });
         var unknown = server.Auth.Authenticate(new AuthenticationRequest { Username = "nobody", EncHashPassword = Password });
@@ -92,8 +97,11 @@ public class AuthenticationTests(ServerFixture server)
             server.Auth.Authenticate(new AuthenticationRequest { Username = "forgetful", EncHashPassword = Password }).Message);
 
         var reset = new ResetPasswordRequest { Id = user.Id, SecurityQuestion = "pet", SecurityAnswer = "cat", NewEncPassword = "second" };
+        Assert.Equal("Invalid Details.", server.Auth.ResetPassword(reset).Message);
+        reset.EncHashPassword = Password;
         Assert.True(server.Auth.ResetPassword(reset).IsSuccess);
         server.SignIn("forgetful", "second");
+        reset.EncHashPassword = "second";
         Assert.Equal("Invalid Details.", server.Auth.ResetPassword(reset).Message);
 
         var forgot = new ForgotPasswordRequest { Username = "forgetful", SecurityQuestion = "pet", SecurityAnswer = "dog", NewEncPassword = "third" };

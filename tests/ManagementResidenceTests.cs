@@ -45,8 +45,11 @@ public class ManagementResidenceTests(ServerFixture server)
         Assert.Equal(("Syndic 2", "contract.pdf"), (stored.ManagementDoc.Name, stored.File.Name));
         Assert.Equal(-1, Managements.GetManagementById(new ManagementLookupModel { Id = -5 }, Admin).ManagementDoc.Id);
 
-        Assert.Equal("content of contract.pdf", Managements.GetManagementDocById(new ManagementDocLookUpModel { Id = id, DocType = "Contract" }).File.Content.ToStringUtf8());
-        Assert.Null(Managements.GetManagementDocById(new ManagementDocLookUpModel { Id = id, DocType = "Invoice" }).File);
+        var contract = new ManagementDocLookUpModel { Id = id, DocType = "Contract" };
+        Assert.Equal("content of contract.pdf", Managements.GetManagementDocById(contract, Admin).File.Content.ToStringUtf8());
+        Assert.Null(Managements.GetManagementDocById(new ManagementDocLookUpModel { Id = id, DocType = "Invoice" }, Admin).File);
+        var user = Bearer(server.SignIn(AddUser("management-reader").Username, Password));
+        Assert.Equal(StatusCode.PermissionDenied, Assert.Throws<RpcException>(() => Managements.GetManagementDocById(contract, user)).StatusCode);
 
         var residence = InsertResidence("Managed residence", building, id);
         Assert.StartsWith("Management can not be deleted", Managements.DeleteManagement(new ManagementLookupModel { Id = id }, Admin).Message);

@@ -35,7 +35,7 @@ public class ServerFixture : IDisposable
         var auth = Auth;
         var first = auth.Authenticate(new AuthenticationRequest { Username = SeededUsername, EncHashPassword = "superadmin" });
         Assert.Equal("Please reset your login password.", first.Message);
-        Assert.True(auth.ResetPassword(new ResetPasswordRequest { Id = first.Id, NewEncPassword = Password }).IsSuccess);
+        Assert.True(auth.ResetPassword(new ResetPasswordRequest { Id = first.Id, EncHashPassword = "superadmin", NewEncPassword = Password }).IsSuccess);
         AdminToken = SignIn(SeededUsername, Password);
     }
 
@@ -57,7 +57,7 @@ public class ServerFixture : IDisposable
     {
         var user = new RmsUser
         {
-            Username = username, Email = $"{username}@localhost", UserPassword = Password, UserRole = "User",
+            Username = username, Email = $"{username}@localhost", UserPassword = RmsUser.HashPassword(Password), UserRole = "User",
             Dob = DateTime.UtcNow.Date, IsActive = true, BuildingId = buildingId
         };
         set?.Invoke(user);

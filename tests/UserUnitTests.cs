@@ -30,9 +30,14 @@ public class UserUnitTests(ServerFixture server)
             Assert.Equal(0, db.TblUserRoles.Single(r => r.UserLoginId == login.AccessId).UserRoleId);
         }
 
-        Assert.Equal(StaticResource.Success, Users.UpdateUser(new UserRequest(User("Alice B", "RA")) { UserId = alice.UserId }, Admin).Result);
+        Assert.Equal(StaticResource.Success, Users.UpdateUser(new UserRequest(User("Alice B", "RA")) { UserId = alice.UserId, TincopyExpNotApp = true }, Admin).Result);
         var stored = Users.GetUserById(new UserLookupModel { UserId = alice.UserId }, Admin);
-        Assert.Equal(("Alice B", "555"), (stored.UserName, stored.MobileNo));
+        Assert.Equal(("Alice B", "555", "2030-01-31", true), (stored.UserName, stored.MobileNo, stored.NidcopyExpDate, stored.TincopyExpNotApp));
+        Assert.Equal(StaticResource.Fail, Users.GetUserById(new UserLookupModel { UserId = -1 }, Admin).Result);
+        var other = Bearer(server.SignIn(AddUser("not-alice").Username, Password));
+        Assert.Equal("SomeThing wrong: Access denied", Users.UpdateUser(new UserRequest(User("Mallory", "RA")) { UserId = alice.UserId }, other).Message);
+        var self = Bearer(server.SignIn(AddUser("alice-login", u => u.Id = alice.UserId.ToString()).Username, Password));
+        Assert.Equal(StaticResource.Success, Users.UpdateUser(new UserRequest(User("Alice C", "RA")) { UserId = alice.UserId }, self).Result);
         Assert.Contains(Users.GetAllUsers(new Empty(), Admin).Users, u => u.UserName == "Bob");
 
         Assert.Equal(StaticResource.Success, Users.DeleteUser(new UserLookupModel { UserId = alice.UserId }, Admin).Result);

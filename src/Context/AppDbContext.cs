@@ -83,7 +83,7 @@ public class AppDbContext : DbContext
             Id = "00000000-0000-0000-0000-000000000001",
             Username = "superadmin",
             Email = "superadmin@localhost",
-            UserPassword = "superadmin",
+            UserPassword = RmsUser.HashPassword("superadmin"),
             UserRole = "SuperAdministrator",
             Dob = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc),
             IsActive = true,

@@ -25,4 +25,11 @@ public static class AuthHelper
             AccessToken = context.RequestHeaders.GetValue("authorization")!["Bearer ".Length..]
         };
     }
+
+    // True when the caller is an administrator, or its token's claim of the given type holds the value.
+    public static bool IsAdminOr(ServerCallContext context, string claimType, string? value)
+    {
+        var user = context.GetHttpContext().User;
+        return Role.Admins.Any(user.IsInRole) || user.FindFirstValue(claimType) == value;
+    }
 }

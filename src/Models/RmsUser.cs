@@ -1,7 +1,17 @@
+using Microsoft.AspNetCore.Identity;
+
 namespace RMS.GrpcService.Models;
 
 public class RmsUser
 {
+    // UserPassword keeps a salted hash of the value that the client sends, never that value itself.
+    private static readonly PasswordHasher<RmsUser> Hasher = new();
+
+    public static string HashPassword(string password) => Hasher.HashPassword(null!, password);
+
+    public bool IsPassword(string password) =>
+        Hasher.VerifyHashedPassword(this, UserPassword, password) != PasswordVerificationResult.Failed;
+
     public string Id { get; set; } = Guid.NewGuid().ToString();
     public string Username { get; set; } = "";
     public string Email { get; set; } = "";
