@@ -2,10 +2,12 @@ using Grpc.Core;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Context;
+using RMS.GrpcService.Helper;
 using RMS.GrpcService.Models;
 using RMS.Utility.Constants;
 using RMS.Utility.Logs;
 using RMS.Utility.Models;
+using System.Security.Claims;
 
 namespace RMS.GrpcService.Services;
 
@@ -27,6 +29,7 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
             OwnerId = new Guid(request.OwnerId),
             IsActualOwner = string.IsNullOrEmpty(request.ActualOwnerId),
             ActualOwnerId = !string.IsNullOrEmpty(request.ActualOwnerId) ? Guid.Parse(request.ActualOwnerId) : null,
+            CompanyId = !string.IsNullOrEmpty(request.CompanyId) ? Guid.Parse(request.CompanyId) : null,
             Name = request.Name,
             Code = request.Code,
             Address = request.Address,
@@ -69,6 +72,16 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
         ServerCallContext context)
     {
         BuildingResponse buildingResponse;
+        if (!AuthHelper.IsAdminOr(context, ClaimTypes.GroupSid, request.Id.ToString()))
+        {
+            buildingResponse = new BuildingResponse
+            {
+                IsSuccess = false,
+                Message = "You don't have access to this building."
+            };
+            return buildingResponse;
+        }
+
         var building = await _db.Buildings.FindAsync(request.Id);
 
         if (building != null)
@@ -151,20 +164,21 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
         BuildingRequest buildingRequest = new();
         try
         {
-            Owner owner;
+            Owner? owner;
             Building? building;
 
-            building = await _db.Buildings.FindAsync(request.Id);
+            building = await _db.Buildings.FindAsync(request.Id) ??
+                       throw new RpcException(new Status(StatusCode.NotFound, "Building not found."));
             if (building is { IsActualOwner: true })
             {
-                owner = await _db.Owners.Where(x => x.Id == building.OwnerId).FirstAsync();
+                owner = await _db.Owners.Where(x => x.Id == building.OwnerId).FirstOrDefaultAsync();
 
                 BuildingResponse buildingResponse = new()
                 {
                     Id = building.Id,
                     OwnerId = building.OwnerId.ToString(),
-                    ActualOwnerId = building.IsActualOwner ? "" : building.OwnerId.ToString(),
-                    OwnerName = owner.Name,
+                    ActualOwnerId = building.IsActualOwner ? "" : building.ActualOwnerId.ToString(),
+                    OwnerName = owner?.Name ?? "",
                     Name = building.Name,
                     Code = building.Code,
                     Address = building.Address,
@@ -180,15 +194,15 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
             }
 
             building = await _db.Buildings.FindAsync(request.Id);
-            owner = await _db.Owners.Where(x => x.Id == building!.OwnerId).FirstAsync();
-            var actualOwner = await _db.Owners.Where(x => x.Id == building!.ActualOwnerId).FirstAsync();
+            owner = await _db.Owners.Where(x => x.Id == building!.OwnerId).FirstOrDefaultAsync();
+            var actualOwner = await _db.Owners.Where(x => x.Id == building!.ActualOwnerId).FirstOrDefaultAsync();
 
             BuildingResponse buildingResponse1 = new()
             {
                 Id = building!.Id,
                 OwnerId = building.OwnerId.ToString(),
-                ActualOwnerId = building.IsActualOwner ? "" : building.OwnerId.ToString(),
-                OwnerName = actualOwner.Name,
+                ActualOwnerId = building.IsActualOwner ? "" : building.ActualOwnerId.ToString(),
+                OwnerName = actualOwner?.Name ?? "",
                 Name = building.Name,
                 Code = building.Code,
                 Address = building.Address,
@@ -203,7 +217,7 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
             buildingRequest = await GetBuildingList(buildingResponse1);
             return buildingRequest;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not RpcException)
         {
             LogWriter.LogError($"Method : {nameof(GetBuildingById)}, Error Message : {ex.Message}");
             return buildingRequest;
@@ -224,14 +238,14 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
                 List<BuildingResponse> buildingResponses = new();
                 foreach (var building in buildings.Where(building => building.IsActualOwner))
                 {
-                    var owner = await _db.Owners.Where(x => x.Id == building.OwnerId).FirstAsync();
+                    var owner = await _db.Owners.Where(x => x.Id == building.OwnerId).FirstOrDefaultAsync();
 
                     buildingResponses.Add(new BuildingResponse
                     {
                         Id = building.Id,
                         OwnerId = building.OwnerId.ToString(),
-                        ActualOwnerId = building.IsActualOwner ? "" : building.OwnerId.ToString(),
-                        OwnerName = owner.Name,
+                        ActualOwnerId = building.IsActualOwner ? "" : building.ActualOwnerId.ToString(),
+                        OwnerName = owner?.Name ?? "",
                         Name = building.Name,
                         Code = building.Code,
                         Address = building.Address,
@@ -241,21 +255,21 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
                         CompanyId = building.CompanyId.ToString(),
                         NewsletterNotificationSubscribed = building.NewsletterNotificationSubscribed,
                         MinimumNewsletterSubscriptionDays = building.MinimumNewsletterSubscriptionDays,
-                        CompanyName = building.CompanyId != null ? (_db.Companies.Find(building.CompanyId))!.Name : ""
+                        CompanyName = building.CompanyId != null ? _db.Companies.Find(building.CompanyId)?.Name ?? "" : ""
                     });
                 }
 
                 foreach (var building in buildings.Where(building => !building.IsActualOwner))
                 {
-                    var owner = await _db.Owners.Where(x => x.Id == building.OwnerId).FirstAsync();
-                    var actualOwner = await _db.Owners.Where(x => x.Id == building.ActualOwnerId).FirstAsync();
+                    var owner = await _db.Owners.Where(x => x.Id == building.OwnerId).FirstOrDefaultAsync();
+                    var actualOwner = await _db.Owners.Where(x => x.Id == building.ActualOwnerId).FirstOrDefaultAsync();
 
                     buildingResponses.Add(new BuildingResponse
                     {
                         Id = building.Id,
                         OwnerId = building.OwnerId.ToString(),
-                        ActualOwnerId = building.IsActualOwner ? "" : building.OwnerId.ToString(),
-                        OwnerName = actualOwner.Name,
+                        ActualOwnerId = building.IsActualOwner ? "" : building.ActualOwnerId.ToString(),
+                        OwnerName = actualOwner?.Name ?? "",
                         Name = building.Name,
                         Code = building.Code,
                         Address = building.Address,
@@ -265,7 +279,7 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
                         CompanyId = building.CompanyId.ToString(),
                         NewsletterNotificationSubscribed = building.NewsletterNotificationSubscribed,
                         MinimumNewsletterSubscriptionDays = building.MinimumNewsletterSubscriptionDays,
-                        CompanyName = building.CompanyId != null ? (_db.Companies.Find(building.CompanyId))!.Name : ""
+                        CompanyName = building.CompanyId != null ? _db.Companies.Find(building.CompanyId)?.Name ?? "" : ""
                     });
                 }
 

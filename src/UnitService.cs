@@ -44,6 +44,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                         UnitGrId= unit.UnitGroupId,
                         FloorNumber = (short)unit.FloorNumber,
                         NumberOfBedroom= unit.NumberOfBedroom,
+                        ToiletNumber = unit.ToiletNumber,
                         SuperBuildArea= unit.SuperBuildArea,
                         PlotArea= unit.PlotArea,
                         CornerViewType= unit.CornerViewType,
@@ -104,6 +105,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                     TowerBlockId = (short)request.TowerBlockId,
                     FloorNumber = (short)request.FloorNumber,
                     NumberOfBedroom = request.NumberOfBedroom,
+                    ToiletNumber = request.ToiletNumber,
                     SuperBuildArea = request.SuperBuildArea,
                     PlotArea = request.PlotArea,
                     CornerViewType = request.CornerViewType,
@@ -130,6 +132,8 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                 };
 
                  _db.TbUnits.Update(unit);
+                 _db.Entry(unit).Property(x => x.UnitGrId).IsModified = false;
+                 _db.Entry(unit).Property(x => x.TypeCode).IsModified = false;
                  await _db.SaveChangesAsync().ConfigureAwait(false);
 
                 return new UnitResponse
@@ -333,6 +337,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                     TowerBlockId = (short)request.TowerBlockId,
                     FloorNumber = (short)request.FloorNumber,
                     NumberOfBedroom = request.NumberOfBedroom,
+                    ToiletNumber = request.ToiletNumber,
                     SuperBuildArea = request.SuperBuildArea,
                     PlotArea = request.PlotArea,
                     CornerViewType = request.CornerViewType,
@@ -360,6 +365,8 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                 };
 
                  _db.TbUnits.Update(unit);
+                 _db.Entry(unit).Property(x => x.UnitGrId).IsModified = false;
+                 _db.Entry(unit).Property(x => x.TypeCode).IsModified = false;
                  await _db.SaveChangesAsync().ConfigureAwait(false);
 
                 return new UnitResponse
@@ -569,7 +576,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                     AdvanceAmount = u.AdvanceAmount != null ? (double)u.AdvanceAmount : 0.0,
                     CarryForward = u.CarryForward != null ? (double)u.CarryForward : 0.0,
                     UnitGroupId = u.UnitGrId != null ? u.UnitGrId : 0,
-                    ToiletNumber = u.NumberOfBedroom != null ? u.NumberOfBedroom : "",
+                    ToiletNumber = u.ToiletNumber != null ? u.ToiletNumber : "",
                     OwnerId = u.OwnerId != null ? u.OwnerId : 0,
                     TenentId = u.TenantId != null ? u.TenantId : 0,
                     SoldStatus = u.SoldStatus != null ? u.SoldStatus : false,
@@ -580,7 +587,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                 .FirstOrDefaultAsync()
                 .ConfigureAwait(false);
 
-          return unit;
+          return unit ?? throw new RpcException(new Status(StatusCode.NotFound, "Data with id " + request.UnitId + " not found"));
         }
         
         [Authorize(Roles = "SuperAdministrator,Administrator,SecurityGuard,ManagementAdmin")]
@@ -603,7 +610,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                 .FirstOrDefaultAsync()
                 .ConfigureAwait(false);
 
-          return unit;
+          return unit ?? throw new RpcException(new Status(StatusCode.NotFound, "Data with id " + request.UnitId + " not found"));
         }
         
         public override async Task<UnitDocModel> GetUnitDocById(UnitDocLookUpModel request, ServerCallContext context)
@@ -644,7 +651,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                 .FirstOrDefaultAsync()
                 .ConfigureAwait(false);
 
-          return unit;
+          return unit ?? throw new RpcException(new Status(StatusCode.NotFound, "Data with id " + request.UnitId + " not found"));
         }
         
          [Authorize(Roles = "SuperAdministrator,Administrator,UnitAdmin,ManagementAdmin")]

@@ -111,14 +111,19 @@ public class AnnouncementBuildingTests(ServerFixture server)
         }
 
         var image = Convert.ToBase64String([1, 2, 3]);
-        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = owner, Name = "Tower B", Code = "TB", BuildingImageContent = image, IsActive = true, UserId = "u" }, Admin).IsSuccess);
-        var id = Buildings.GetAllBuildings(new Empty(), Admin).Buildings.Single(b => b.Name == "Tower B").Id;
+        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = owner, Name = "Tower B", Code = "TB", BuildingImageContent = image, IsActive = true, UserId = "u", CompanyId = company.ToString() }, Admin).IsSuccess);
+        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = Guid.NewGuid().ToString(), Name = "Ownerless" }, Admin).IsSuccess);
+        var inserted = Buildings.GetAllBuildings(new Empty(), Admin).Buildings;
+        Assert.Contains(inserted, b => b.Name == "Ownerless");
+        var id = inserted.Single(b => b.Name == "Tower B" && b.CompanyName == "Facility Co").Id;
 
-        var resident = AddUser("tower-b-resident", buildingId: id);
-        server.SignIn(resident.Username, Password);
-        Assert.True(Buildings.UpdateBuilding(new BuildingRequest { Id = id, OwnerId = owner, ActualOwnerId = actualOwner, Name = "Tower B2", Code = "TB", CompanyId = company.ToString(), IsActive = true }, Admin).IsSuccess);
+        var resident = Bearer(server.SignIn(AddUser("tower-b-resident", buildingId: id).Username, Password));
+        var outsider = Bearer(server.SignIn(AddUser("tower-b-outsider").Username, Password));
+        var update = new BuildingRequest { Id = id, OwnerId = owner, ActualOwnerId = actualOwner, Name = "Tower B2", Code = "TB", CompanyId = company.ToString(), IsActive = true };
+        Assert.False(Buildings.UpdateBuilding(update, outsider).IsSuccess);
+        Assert.True(Buildings.UpdateBuilding(update, resident).IsSuccess);
         using (var db = Db())
-            Assert.True(db.RefreshTokens.Single(t => t.UserId == resident.Id).Expires < DateTime.UtcNow);
+            Assert.True(db.RefreshTokens.Single(t => t.UserId == db.RmsUsers.Single(u => u.Username == "tower-b-resident").Id).Expires < DateTime.UtcNow);
 
         var byId = Buildings.GetBuildingById(new BuildingLookupModel { Id = id }, Admin);
         Assert.Equal(("Tower B2", image), (byId.Name, byId.BuildingImageContent));
@@ -127,7 +132,7 @@ public class AnnouncementBuildingTests(ServerFixture server)
 
         Assert.True(Buildings.DeleteBuilding(new BuildingLookupModel { Id = id, UserId = "u" }, Admin).IsSuccess);
         Assert.DoesNotContain(Buildings.GetAllBuildings(new Empty(), Admin).Buildings, b => b.Id == id);
-        Assert.Equal("", Buildings.GetBuildingById(new BuildingLookupModel { Id = id }, Admin).Name);
+        Assert.Equal(StatusCode.NotFound, Assert.Throws<RpcException>(() => Buildings.GetBuildingById(new BuildingLookupModel { Id = id }, Admin)).StatusCode);
         Assert.False(Buildings.UpdateBuilding(new BuildingRequest { Id = -1, OwnerId = owner }, Admin).IsSuccess);
     }
 }

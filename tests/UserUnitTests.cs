@@ -70,21 +70,22 @@ public class UserUnitTests(ServerFixture server)
     public void UnitsAreInsertedSoldAndRented()
     {
         var (block, owner, tenant) = Seed("U1");
-        Assert.Equal(StaticResource.Fail, Units.InsertUnit(new UnitRequestList(), Admin).Result);
-        Assert.Equal(StaticResource.Success, Units.InsertUnit(new UnitRequestList { Units = { Unit("U1", block, "A1"), Unit("U1", block, "A2") } }, Admin).Result);
-        var a1 = ListOf("U1", block).Units.Single(u => u.Identity == "A1").UnitId;
         var plan = new TbUnitType { UnitTypeName = "Flat", MediaId = "nid-U1" };
+        var wing = new TbUnitGr { UnitGrName = "East wing" };
         using (var db = Db())
         {
-            db.TbUnitTypes.Add(plan);
+            db.AddRange(plan, wing);
             db.SaveChanges();
         }
+        Assert.Equal(StaticResource.Fail, Units.InsertUnit(new UnitRequestList(), Admin).Result);
+        Assert.Equal(StaticResource.Success, Units.InsertUnit(new UnitRequestList { Units = { new UnitRequest(Unit("U1", block, "A1")) { UnitGroupId = wing.UnitGrId }, Unit("U1", block, "A2") } }, Admin).Result);
+        var a1 = ListOf("U1", block).Units.Single(u => u.Identity == "A1").UnitId;
 
         Assert.Equal(StaticResource.Success, Units.UpdateUnit(new UnitRequest(Unit("U1", block, "A1")) { UnitId = a1, OwnerId = owner, SoldStatus = true, UnitHold = false }, Admin).Result);
         Assert.Equal(StaticResource.Success, Units.UpdateTenantUnit(new UnitRequest(Unit("U1", block, "A1")) { UnitId = a1, OwnerId = owner, TenentId = tenant, SoldStatus = true, UnitHold = false, UnitType = plan.UnitTypeId }, Admin).Result);
 
         var unit = Units.GetUnitById(new UnitLookupModel { UnitId = a1 }, Admin);
-        Assert.Equal((owner, tenant, true, 90.0, "/media/nid.png"), (unit.OwnerId, unit.TenentId, unit.SoldStatus, unit.SuperBuildArea, unit.UnitTypeMediaPath));
+        Assert.Equal((owner, tenant, true, 90.0, "/media/nid.png", wing.UnitGrId), (unit.OwnerId, unit.TenentId, unit.SoldStatus, unit.SuperBuildArea, unit.UnitTypeMediaPath, unit.UnitGroupId));
         var people = Units.GetOwnerAndTententUnitById(new UnitLookupModel { UnitId = a1 }, Admin);
         Assert.Equal(("Owner", "Tenant", "222"), (people.OwnerName, people.TenentName, people.TenentMobile));
         var docs = Units.GetUnitDocById(new UnitDocLookUpModel { UnitId = a1 });

@@ -13,6 +13,7 @@ public class TbUnit
     public int? UnitGrId { get; set; }
     public short FloorNumber { get; set; }
     public string? NumberOfBedroom { get; set; }
+    public string? ToiletNumber { get; set; }
     public double? SuperBuildArea { get; set; }
     public double? PlotArea { get; set; }
     public string? CornerViewType { get; set; }
