@@ -178,7 +178,7 @@ namespace RMS.GrpcService.Services
                     Token = request.Token,
                     AccessToken = auth.AccessToken,
                     Id = commiteeModels!.Id,
-                    Name = commiteeModels.CompanyId,
+                    Name = commiteeModels.Name,
                     IsActive = commiteeModels.IsActive,
                     CommiteeSectionMembers =
                     {
@@ -243,7 +243,7 @@ namespace RMS.GrpcService.Services
                         commitees.Select(a => new CommiteeRequest
                         {
                             Id = a.Id,
-                            Name = a.CompanyId,
+                            Name = a.Name,
                             IsActive = a.IsActive,
                             CommiteeSectionMembers =
                             {

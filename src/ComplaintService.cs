@@ -14,7 +14,7 @@ namespace RMS.GrpcService.Services
         [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User")]
         public override async Task<ComplaintResponse> InsertComplaint(ComplaintRequest request, ServerCallContext context)
         {
-            LookupTypes status = LookupTypes.Null, category = LookupTypes.Null, natureOfComplaint = LookupTypes.Null;
+            LookupTypes status = LookupTypes.Open;
             int year;
             var complaintLookup = new ComplaintLookupModel();
             var getcomplaints = await complaintLookup.GetAllComplaintsAsync();
@@ -25,9 +25,6 @@ namespace RMS.GrpcService.Services
                 {
                     year = DateTime.UtcNow.Year;
                     complaintNo = "CN" + year + (getcomplaints.Rows.Count + 1);
-                    status = LookupTypes.Open;
-                    category = LookupTypes.Electric;
-                    natureOfComplaint = LookupTypes.Open;
                 }
                 else
                 {
@@ -50,8 +47,8 @@ namespace RMS.GrpcService.Services
                     ImagealtId = request.ImagealtId,
                     Description = request.Description,
                     StatusValueId = status.ToString(),
-                    CategoryValueId = category.ToString(),
-                    NatureofComplaintValueId = natureOfComplaint.ToString(),
+                    CategoryValueId = request.CategoryValueId,
+                    NatureofComplaintValueId = request.NatureofComplaintValueId,
                     ComplaintNo = complaintNo
 
                 };
@@ -75,7 +72,7 @@ namespace RMS.GrpcService.Services
                 var result = await complaintmodel.InsertComplaintAsync(complaintmodel);
                 if (result.IsSuccess)
                 {
-                    if (!request.Attachments.IsNullOrEmpty())
+                    if (!request.Attachments.IsNullOrEmpty() || !request.Comments.IsNullOrEmpty())
                     {
                         var complaint_docs = new ComplaintDocsModel
                         {
@@ -172,7 +169,7 @@ namespace RMS.GrpcService.Services
                 var result = await complaintmodel.UpdateComplaintAsync(request.Token);
                 if (result.IsSuccess)
                 {
-                    if (!request.Attachments.IsNullOrEmpty())
+                    if (!request.Attachments.IsNullOrEmpty() || !request.Comments.IsNullOrEmpty())
                     {
                         var complaint_docs = new ComplaintDocsModel
                         {

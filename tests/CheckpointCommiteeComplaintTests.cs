@@ -1,5 +1,6 @@
 using System.Text;
 using Grpc.Core;
+using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.Helper;
 using RMS.GrpcService.Models;
 using Xunit;
@@ -120,7 +121,7 @@ public class CheckpointCommiteeComplaintTests(ServerFixture server)
         };
         Assert.True(Commitees.InsertCommitee(request, Admin).IsSuccess);
         var listed = Commitees.GetAllCommitees(new ResCommiteeLookupModel { ResidenceId = Enc("res-commitee") }, Admin).Commitees.Single();
-        Assert.Equal(("company-7", "Sara", "res-commitee"), (listed.Name, listed.CommiteeSectionMembers.Single().Members.Single().Name, listed.Residences.Single().Id));
+        Assert.Equal(("Board", "Sara", "res-commitee"), (listed.Name, listed.CommiteeSectionMembers.Single().Members.Single().Name, listed.Residences.Single().Id));
 
         request.Id = Enc(listed.Id);
         request.CommiteeSectionMembers[0].Members.Add(new CommiteeMembers { Name = "Omar", Role = "Treasurer" });
@@ -128,6 +129,7 @@ public class CheckpointCommiteeComplaintTests(ServerFixture server)
         Assert.True(Commitees.UpdateCommitee(request, Admin).IsSuccess);
         var read = Commitees.GetCommiteeById(new CommiteeLookupModel { Id = Enc(listed.Id) }, Admin);
         Assert.Equal(["Sara", "Omar"], read.CommiteeSectionMembers.Single().Members.Select(m => m.Name));
+        Assert.Equal("Board", read.Name);
         Assert.Empty(Commitees.GetAllCommitees(new ResCommiteeLookupModel { ResidenceId = Enc("res-commitee") }, Admin).Commitees);
 
         Assert.True(Commitees.DeleteCommitee(new CommiteeLookupModel { Id = Enc(listed.Id) }, Admin).IsSuccess);
@@ -137,6 +139,7 @@ public class CheckpointCommiteeComplaintTests(ServerFixture server)
     private ComplaintRequest NewComplaint(int account, string title) => new()
     {
         TransId = Enc(account.ToString()), Title = title, ImageId = "complaint-photo", Description = "No light in the hall",
+        CategoryValueId = "Lighting", NatureofComplaintValueId = "Repair",
         Attachments = { new ComplaintAttachments { FileId = "file-1", FileAlt = "hall", FilePath = "media/hall.jpg", ComplaintId = new ComplaintModel() } },
         Comments = { new ComplaintCommentslist { MaterialType = "text", AccountId = Enc(account.ToString()), Comment = "Since Monday", ComplaintId = new ComplaintModel() } }
     };
@@ -149,11 +152,17 @@ public class CheckpointCommiteeComplaintTests(ServerFixture server)
         {
             db.TbMedia.Add(new TbMedia { MediaId = "complaint-photo", FolderPath = "media", ServerMediaName = "hall.jpg" });
             db.SaveChanges();
+            db.Complaints.ExecuteDelete();
         }
-        var before = Complaints.GetAllComplaints(new ResComplaintLookupModel(), Admin).Complaints.Count;
         Assert.True(Complaints.InsertComplaint(NewComplaint(resident.Account, "Hall light"), Admin).IsSuccess);
         var stored = Complaints.GetFiltterAllComplaints(new ComplaintRequest { Title = "Hall light" }, Admin).Complaints.Single();
-        Assert.Equal(($"CN{DateTime.UtcNow.Year}{before + 1}", before > 0 ? "Open" : "Null", "hall.jpg"), (stored.ComplaintNo, stored.StatusValueId, stored.ImageName));
+        Assert.Equal(($"CN{DateTime.UtcNow.Year}1", "Open", "Lighting", "Repair", "hall.jpg"),
+            (stored.ComplaintNo, stored.StatusValueId, stored.CategoryValueId, stored.NatureofComplaintValueId, stored.ImageName));
+        var commentOnly = NewComplaint(resident.Account, "Door");
+        commentOnly.Attachments.Clear();
+        Assert.True(Complaints.InsertComplaint(commentOnly, Admin).IsSuccess);
+        var door = Complaints.GetFiltterAllComplaints(new ComplaintRequest { Title = "Door" }, Admin).Complaints.Single();
+        Assert.Equal(("CN" + DateTime.UtcNow.Year + 2, "Since Monday"), (door.ComplaintNo, Complaints.GetComplaintById(new ComplaintLookupModel { Id = Enc(door.Id) }, Admin).Comments.Single().Comment));
 
         var read = Complaints.GetComplaintById(new ComplaintLookupModel { Id = Enc(stored.Id) }, Admin);
         Assert.Equal(("file-1", "Since Monday", "Chen"), (read.Attachments.Single().FileId, read.Comments.Single().Comment, read.Comments.Single().AccountName));
