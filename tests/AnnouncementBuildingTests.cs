@@ -103,6 +103,7 @@ public class AnnouncementBuildingTests(ServerFixture server)
     {
         var owner = AddOwner("Landlord").ToString();
         var actualOwner = AddOwner("Real landlord").ToString();
+        var newOwner = AddOwner("New landlord").ToString();
         var company = Guid.NewGuid();
         using (var db = Db())
         {
@@ -111,15 +112,16 @@ public class AnnouncementBuildingTests(ServerFixture server)
         }
 
         var image = Convert.ToBase64String([1, 2, 3]);
-        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = owner, Name = "Tower B", Code = "TB", BuildingImageContent = image, IsActive = true, UserId = "u", CompanyId = company.ToString() }, Admin).IsSuccess);
-        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = Guid.NewGuid().ToString(), Name = "Ownerless" }, Admin).IsSuccess);
+        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = owner, ActualOwnerId = actualOwner, Name = "Tower B", Code = "TB", BuildingImageContent = image, IsActive = true, UserId = "u", CompanyId = company.ToString() }, Admin).IsSuccess);
+        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = Guid.NewGuid().ToString(), Name = "Ownerless", CompanyId = Guid.NewGuid().ToString() }, Admin).IsSuccess);
+        Assert.True(Buildings.InsertBuilding(new BuildingRequest { OwnerId = Guid.NewGuid().ToString(), ActualOwnerId = Guid.NewGuid().ToString(), Name = "Ownerless too" }, Admin).IsSuccess);
         var inserted = Buildings.GetAllBuildings(new Empty(), Admin).Buildings;
-        Assert.Contains(inserted, b => b.Name == "Ownerless");
-        var id = inserted.Single(b => b.Name == "Tower B" && b.CompanyName == "Facility Co").Id;
+        Assert.Equal(2, inserted.Count(b => b.Name.StartsWith("Ownerless")));
+        var id = inserted.Single(b => b.Name == "Tower B" && b.CompanyName == "Facility Co" && b.OwnerName == "Real landlord").Id;
 
         var resident = Bearer(server.SignIn(AddUser("tower-b-resident", buildingId: id).Username, Password));
         var outsider = Bearer(server.SignIn(AddUser("tower-b-outsider").Username, Password));
-        var update = new BuildingRequest { Id = id, OwnerId = owner, ActualOwnerId = actualOwner, Name = "Tower B2", Code = "TB", CompanyId = company.ToString(), IsActive = true };
+        var update = new BuildingRequest { Id = id, OwnerId = owner, ActualOwnerId = newOwner, Name = "Tower B2", Code = "TB", CompanyId = company.ToString(), IsActive = true };
         Assert.False(Buildings.UpdateBuilding(update, outsider).IsSuccess);
         Assert.True(Buildings.UpdateBuilding(update, resident).IsSuccess);
         using (var db = Db())
@@ -128,7 +130,7 @@ public class AnnouncementBuildingTests(ServerFixture server)
         var byId = Buildings.GetBuildingById(new BuildingLookupModel { Id = id }, Admin);
         Assert.Equal(("Tower B2", image), (byId.Name, byId.BuildingImageContent));
         var listed = Buildings.GetAllBuildings(new Empty(), Admin).Buildings.Single(b => b.Id == id);
-        Assert.Equal(("Real landlord", "Facility Co"), (listed.OwnerName, listed.CompanyName));
+        Assert.Equal(("New landlord", "Facility Co"), (listed.OwnerName, listed.CompanyName));
 
         Assert.True(Buildings.DeleteBuilding(new BuildingLookupModel { Id = id, UserId = "u" }, Admin).IsSuccess);
         Assert.DoesNotContain(Buildings.GetAllBuildings(new Empty(), Admin).Buildings, b => b.Id == id);

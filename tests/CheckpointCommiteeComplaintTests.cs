@@ -174,7 +174,7 @@ public class CheckpointCommiteeComplaintTests(ServerFixture server)
         var update = NewComplaint(resident.Account, "Hall light fixed");
         update.Id = Enc(stored.Id);
         update.StatusValueId = "Closed";
-        update.Attachments[0].ComplaintId.Id = Enc(stored.Id);
+        update.Attachments.Clear();
         update.Comments[0].ComplaintId.Id = Enc(stored.Id);
         Assert.True(Complaints.UpdateComplaint(update, Admin).IsSuccess);
         read = Complaints.GetComplaintById(new ComplaintLookupModel { Id = Enc(stored.Id) }, Admin);

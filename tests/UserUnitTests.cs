@@ -80,10 +80,14 @@ public class UserUnitTests(ServerFixture server)
         Assert.Equal(StaticResource.Fail, Units.InsertUnit(new UnitRequestList(), Admin).Result);
         Assert.Equal(StaticResource.Success, Units.InsertUnit(new UnitRequestList { Units = { new UnitRequest(Unit("U1", block, "A1")) { UnitGroupId = wing.UnitGrId }, Unit("U1", block, "A2") } }, Admin).Result);
         var a1 = ListOf("U1", block).Units.Single(u => u.Identity == "A1").UnitId;
+        short TypeCode() { using var db = Db(); return db.TbUnits.Single(u => u.UnitId == a1).TypeCode; }
+        var typeCode = TypeCode();
 
         Assert.Equal(StaticResource.Success, Units.UpdateUnit(new UnitRequest(Unit("U1", block, "A1")) { UnitId = a1, OwnerId = owner, SoldStatus = true, UnitHold = false }, Admin).Result);
         Assert.Equal(StaticResource.Success, Units.UpdateTenantUnit(new UnitRequest(Unit("U1", block, "A1")) { UnitId = a1, OwnerId = owner, TenentId = tenant, SoldStatus = true, UnitHold = false, UnitType = plan.UnitTypeId }, Admin).Result);
 
+        Assert.NotEqual(0, typeCode);
+        Assert.Equal(typeCode, TypeCode());
         var unit = Units.GetUnitById(new UnitLookupModel { UnitId = a1 }, Admin);
         Assert.Equal((owner, tenant, true, 90.0, "/media/nid.png", wing.UnitGrId), (unit.OwnerId, unit.TenentId, unit.SoldStatus, unit.SuperBuildArea, unit.UnitTypeMediaPath, unit.UnitGroupId));
         var people = Units.GetOwnerAndTententUnitById(new UnitLookupModel { UnitId = a1 }, Admin);
