@@ -640,12 +640,12 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                    TenentNidExpYn = u.Tenant != null ? u.Tenant.NidcopyExpNotApp : false,
                    TenentPasportExpYn = u.Tenant != null ? u.Tenant.PassportCopyExpNotApp : false,
                    TenentTinExpYn = u.Tenant != null ? u.Tenant.TincopyExpNotApp : false,
-                   OwnerNidPath =u.Owner != null &&  u.Owner.TbMedia != null ? "/"+u.Owner.TbMedia.FolderPath+"/"+u.Owner.TbMedia.ServerMediaName : "",
-                   OwnerPassportPath =u.Owner != null &&  u.Owner.TbMedia1 != null ? "/"+u.Owner.TbMedia1.FolderPath+"/"+u.Owner.TbMedia1.ServerMediaName : "",
-                   OwnerTinPath =u.Owner != null &&  u.Owner.TbMedia2 != null ? "/"+u.Owner.TbMedia2.FolderPath+"/"+u.Owner.TbMedia2.ServerMediaName : "",
-                   TenentNidPath =u.Tenant != null && u.Tenant.TbMedia != null ? "/"+u.Tenant.TbMedia.FolderPath+"/"+u.Tenant.TbMedia.ServerMediaName : "",
-                   TenentPassportPath =u.Tenant != null && u.Tenant.TbMedia1 != null ? "/"+u.Tenant.TbMedia1.FolderPath+"/"+u.Tenant.TbMedia1.ServerMediaName : "",
-                   TenentTinPath =u.Tenant != null && u.Tenant.TbMedia2 != null ? "/"+u.Tenant.TbMedia2.FolderPath+"/"+u.Tenant.TbMedia2.ServerMediaName : ""
+                   OwnerNidPath =u.Owner != null &&  u.Owner.NidMedia != null ? "/"+u.Owner.NidMedia.FolderPath+"/"+u.Owner.NidMedia.ServerMediaName : "",
+                   OwnerPassportPath =u.Owner != null &&  u.Owner.PassportMedia != null ? "/"+u.Owner.PassportMedia.FolderPath+"/"+u.Owner.PassportMedia.ServerMediaName : "",
+                   OwnerTinPath =u.Owner != null &&  u.Owner.TinMedia != null ? "/"+u.Owner.TinMedia.FolderPath+"/"+u.Owner.TinMedia.ServerMediaName : "",
+                   TenentNidPath =u.Tenant != null && u.Tenant.NidMedia != null ? "/"+u.Tenant.NidMedia.FolderPath+"/"+u.Tenant.NidMedia.ServerMediaName : "",
+                   TenentPassportPath =u.Tenant != null && u.Tenant.PassportMedia != null ? "/"+u.Tenant.PassportMedia.FolderPath+"/"+u.Tenant.PassportMedia.ServerMediaName : "",
+                   TenentTinPath =u.Tenant != null && u.Tenant.TinMedia != null ? "/"+u.Tenant.TinMedia.FolderPath+"/"+u.Tenant.TinMedia.ServerMediaName : ""
                   
                 })
                 .FirstOrDefaultAsync()

@@ -60,9 +60,9 @@ public class AppDbContext : DbContext
         modelBuilder.Entity<Announcement>().HasQueryFilter(x => !x.IsDeleted);
         modelBuilder.Entity<Building>().HasQueryFilter(x => !x.IsDeleted);
 
-        modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia).WithMany().HasForeignKey(x => x.Nidfile);
-        modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia1).WithMany().HasForeignKey(x => x.PassportFile);
-        modelBuilder.Entity<TbUser>().HasOne(x => x.TbMedia2).WithMany().HasForeignKey(x => x.TinFile);
+        modelBuilder.Entity<TbUser>().HasOne(x => x.NidMedia).WithMany().HasForeignKey(x => x.Nidfile);
+        modelBuilder.Entity<TbUser>().HasOne(x => x.PassportMedia).WithMany().HasForeignKey(x => x.PassportFile);
+        modelBuilder.Entity<TbUser>().HasOne(x => x.TinMedia).WithMany().HasForeignKey(x => x.TinFile);
         modelBuilder.Entity<TbUnitType>().HasOne(x => x.TbMedia).WithMany().HasForeignKey(x => x.MediaId);
         modelBuilder.Entity<TbUnit>().HasOne(x => x.Owner).WithMany().HasForeignKey(x => x.OwnerId);
         modelBuilder.Entity<TbUnit>().HasOne(x => x.Tenant).WithMany().HasForeignKey(x => x.TenantId);

@@ -37,7 +37,7 @@ public class TbUser
 
     public TbUnitType? UnitType { get; set; }
     // The uploaded NID, passport and TIN copies.
-    public TbMedia? TbMedia { get; set; }
-    public TbMedia? TbMedia1 { get; set; }
-    public TbMedia? TbMedia2 { get; set; }
+    public TbMedia? NidMedia { get; set; }
+    public TbMedia? PassportMedia { get; set; }
+    public TbMedia? TinMedia { get; set; }
 }
