@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using RMS.GrpcService.DbModels;
 using RMS.GrpcService.Entities;
 using RMS.GrpcService.Models;
+using RMS.Utility.Constants;
 
 namespace RMS.GrpcService.Context;
 
@@ -84,7 +85,7 @@ public class AppDbContext : DbContext
             Username = "superadmin",
             Email = "superadmin@localhost",
             UserPassword = RmsUser.HashPassword("superadmin"),
-            UserRole = "SuperAdministrator",
+            UserRole = UserRoles.SuperAdministrator,
             Dob = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc),
             IsActive = true,
             IsDefaultPassword = true
