@@ -25,17 +25,17 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
     public override async Task<AnnouncementResponse> InsertAnnouncement(AnnouncementRequest request,
         ServerCallContext context)
     {
-        AnnouncementResponse annTypeResponse;
+        AnnouncementResponse annResponse;
         try
         {
             if (request.ValidityDate.ToDateTime().Date <= DateTime.Now.Date)
             {
-                annTypeResponse = new AnnouncementResponse
+                annResponse = new AnnouncementResponse
                 {
                     IsSuccess = false,
                     Message = "Announcement insert validity date should be greater than or equal to tomorrow."
                 };
-                return annTypeResponse;
+                return annResponse;
             }
 
             var announcement = new Announcement
@@ -59,23 +59,23 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
 
             await UploadDocuments(announcement.Id, request.DocPath, request.UserId);
             
-            annTypeResponse = new AnnouncementResponse
+            annResponse = new AnnouncementResponse
             {
                 IsSuccess = true,
                 Message = ""
             };
 
-            return annTypeResponse;
+            return annResponse;
         }
         catch (Exception ex)
         {
             LogWriter.LogError($"Method : {nameof(InsertAnnouncement)}, Error Message : {ex.Message}");
-            annTypeResponse = new AnnouncementResponse
+            annResponse = new AnnouncementResponse
             {
                 IsSuccess = false,
                 Message = $"Error : {ex}"
             };
-            return annTypeResponse;
+            return annResponse;
         }
     }
 
@@ -84,29 +84,29 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
     public override async Task<AnnouncementResponse> UpdateAnnouncement(AnnouncementRequest request,
         ServerCallContext context)
     {
-        AnnouncementResponse annTypeResponse;
+        AnnouncementResponse annResponse;
         try
         {
             if (request.ValidityDate.ToDateTime().Date <= DateTime.Now.Date)
             {
-                annTypeResponse = new AnnouncementResponse
+                annResponse = new AnnouncementResponse
                 {
                     IsSuccess = false,
                     Message = "Announcement update validity date should be greater than or equal to tomorrow."
                 };
-                return annTypeResponse;
+                return annResponse;
             }
 
             Announcement? announcement = await _db.Announcements.FindAsync(request.Id);
             if (announcement == null ||
                 !AuthHelper.IsAdminOr(context, ClaimTypes.NameIdentifier, announcement.CreatedBy))
             {
-                annTypeResponse = new AnnouncementResponse
+                annResponse = new AnnouncementResponse
                 {
                     IsSuccess = false,
                     Message = "Announcement not found."
                 };
-                return annTypeResponse;
+                return annResponse;
             }
 
             if (announcement != null)
@@ -138,23 +138,23 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
                 }
             }
 
-            annTypeResponse = new AnnouncementResponse
+            annResponse = new AnnouncementResponse
             {
                 IsSuccess = true,
                 Message = ""
             };
 
-            return annTypeResponse;
+            return annResponse;
         }
         catch (Exception ex)
         {
             LogWriter.LogError($"Method : {nameof(UpdateAnnouncement)}, Error Message : {ex.Message}");
-            annTypeResponse = new AnnouncementResponse
+            annResponse = new AnnouncementResponse
             {
                 IsSuccess = false,
                 Message = $"Error : {ex}"
             };
-            return annTypeResponse;
+            return annResponse;
         }
     }
 
@@ -174,7 +174,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
 
             if (announcement != null)
             {
-                AnnouncementResponse annTypeResponse = new()
+                AnnouncementResponse annResponse = new()
                 {
                     Id = announcement.data.Id,
                     PublicationDate = Timestamp.FromDateTime(DateTime.SpecifyKind(announcement.data.AnnouncePublicationDate, DateTimeKind.Utc)),
@@ -190,7 +190,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
                 };
 
                 var docs = await GetAnnouncementDocuments(request.Id);
-                annRequest = await GetAnnouncementsList(annTypeResponse, docs);
+                annRequest = await GetAnnouncementsList(annResponse, docs);
             }
 
             return annRequest;
@@ -388,7 +388,7 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
     public override async Task<AnnouncementResponse> DeleteAnnouncement(AnnouncementLookupModel request,
         ServerCallContext context)
     {
-        AnnouncementResponse annTypeResponse;
+        AnnouncementResponse annResponse;
         try
         {
             var announcement = await _db.Announcements.FindAsync(request.Id);
@@ -403,23 +403,23 @@ public partial class AnnouncementService : RpcAnnouncement.RpcAnnouncementBase
                 await _db.SaveChangesAsync();
             }
 
-            annTypeResponse = new AnnouncementResponse
+            annResponse = new AnnouncementResponse
             {
                 IsSuccess = true,
                 Message = ""
             };
 
-            return annTypeResponse;
+            return annResponse;
         }
         catch (Exception ex)
         {
             LogWriter.LogError($"Method : {nameof(DeleteAnnouncement)}, Error Message : {ex.Message}");
-            annTypeResponse = new AnnouncementResponse
+            annResponse = new AnnouncementResponse
             {
                 IsSuccess = false,
                 Message = $"Error : {ex}"
             };
-            return annTypeResponse;
+            return annResponse;
         }
     }
 }

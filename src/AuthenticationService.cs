@@ -32,13 +32,13 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
             var appUser = (from rmsUsers in _db.RmsUsers
                            join building in _db.Buildings on rmsUsers.BuildingId equals building.Id
                            join apartment in _db.Apartments on rmsUsers.ApartmentId equals apartment.Id into
-                               apartment1
-                           from apartment2 in apartment1.DefaultIfEmpty()
+                               apartments
+                           from userApartment in apartments.DefaultIfEmpty()
                            where rmsUsers.Username == request.Username
                            select new
                            {
                                rmsUsers,
-                               UnitNo = apartment2 == null ? "NA" : apartment2.UnitNo,
+                               UnitNo = userApartment == null ? "NA" : userApartment.UnitNo,
                                BuildingName = building.Name
                            }).FirstOrDefault();
 
@@ -462,24 +462,24 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
         ForgotPasswordResponse forgotPasswordResponse;
         try
         {
-            var obj = await _db.RmsUsers
+            var rmsUser = await _db.RmsUsers
                 .Where(x => x.Username == request.Username)
                 .FirstOrDefaultAsync();
 
-            if (obj == null || obj.SecQuestion != request.SecurityQuestion ||
-                obj.SecAnswer != request.SecurityAnswer)
+            if (rmsUser == null || rmsUser.SecQuestion != request.SecurityQuestion ||
+                rmsUser.SecAnswer != request.SecurityAnswer)
             {
                 forgotPasswordResponse = new ForgotPasswordResponse
                     { IsSuccess = false, Message = "Invalid Details." };
                 return forgotPasswordResponse;
             }
 
-            obj.UserPassword = RmsUser.HashPassword(request.NewEncPassword);
-            obj.IsDefaultPassword = false;
-            obj.UpdatedBy = obj.Id;
-            obj.UpdatedDate = DateTime.UtcNow;
+            rmsUser.UserPassword = RmsUser.HashPassword(request.NewEncPassword);
+            rmsUser.IsDefaultPassword = false;
+            rmsUser.UpdatedBy = rmsUser.Id;
+            rmsUser.UpdatedDate = DateTime.UtcNow;
 
-            _db.Entry(obj).State = EntityState.Modified;
+            _db.Entry(rmsUser).State = EntityState.Modified;
             await _db.SaveChangesAsync();
 
             forgotPasswordResponse = new ForgotPasswordResponse
@@ -508,25 +508,25 @@ public partial class AuthenticationService : RpcAuthentication.RpcAuthentication
         ResetPasswordResponse authResponse;
         try
         {
-            var obj = await _db.RmsUsers
+            var rmsUser = await _db.RmsUsers
                 .Where(x => x.Id == request.Id)
                 .FirstOrDefaultAsync();
 
-            if (obj == null || !obj.IsPassword(request.EncHashPassword) || (obj.IsDefaultPassword != true && obj.IsSecQstnReq))
+            if (rmsUser == null || !rmsUser.IsPassword(request.EncHashPassword) || (rmsUser.IsDefaultPassword != true && rmsUser.IsSecQstnReq))
             {
                 authResponse = new ResetPasswordResponse
                     { IsSuccess = false, Message = "Invalid Details." };
                 return authResponse;
             }
 
-            obj.SecQuestion = request.SecurityQuestion;
-            obj.SecAnswer = request.SecurityAnswer;
-            obj.UserPassword = RmsUser.HashPassword(request.NewEncPassword);
-            obj.IsDefaultPassword = false;
-            obj.UpdatedBy = obj.Id;
-            obj.UpdatedDate = DateTime.UtcNow;
+            rmsUser.SecQuestion = request.SecurityQuestion;
+            rmsUser.SecAnswer = request.SecurityAnswer;
+            rmsUser.UserPassword = RmsUser.HashPassword(request.NewEncPassword);
+            rmsUser.IsDefaultPassword = false;
+            rmsUser.UpdatedBy = rmsUser.Id;
+            rmsUser.UpdatedDate = DateTime.UtcNow;
 
-            _db.Entry(obj).State = EntityState.Modified;
+            _db.Entry(rmsUser).State = EntityState.Modified;
             await _db.SaveChangesAsync();
 
             authResponse = new ResetPasswordResponse

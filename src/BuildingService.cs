@@ -107,9 +107,9 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
         try
         {
             _db.Entry(building!).State = EntityState.Modified;
-            dynamic dynObj = await _db.SaveChangesAsync();
+            var savedCount = await _db.SaveChangesAsync();
 
-            if (dynObj > 0)
+            if (savedCount > 0)
             {
                 foreach (var rmsUser in _db.RmsUsers.Where(x => x.BuildingId == request.Id).ToList())
                 {
@@ -197,7 +197,7 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
             owner = await _db.Owners.Where(x => x.Id == building!.OwnerId).FirstOrDefaultAsync();
             var actualOwner = await _db.Owners.Where(x => x.Id == building!.ActualOwnerId).FirstOrDefaultAsync();
 
-            BuildingResponse buildingResponse1 = new()
+            BuildingResponse actualOwnerResponse = new()
             {
                 Id = building!.Id,
                 OwnerId = building.OwnerId.ToString(),
@@ -214,7 +214,7 @@ public partial class BuildingService : RpcBuilding.RpcBuildingBase
                 MinimumNewsletterSubscriptionDays = building.MinimumNewsletterSubscriptionDays,
             };
 
-            buildingRequest = await GetBuildingList(buildingResponse1);
+            buildingRequest = await GetBuildingList(actualOwnerResponse);
             return buildingRequest;
         }
         catch (Exception ex) when (ex is not RpcException)

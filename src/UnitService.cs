@@ -35,7 +35,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
             try
             {
                 foreach(UnitRequest unit in request.Units){
-                    TbUnit Unit = new()
+                    TbUnit newUnit = new()
                     {
                         ResidenceId= unit.ResidenceId,
                         TowerBlockId= unit.TowerBlockId,
@@ -64,7 +64,7 @@ public partial class UnitService : RpcUnit.RpcUnitBase
                         InactiveTime = DateTime.Now
                     };
 
-                    await _db.TbUnits.AddAsync(Unit).ConfigureAwait(false);
+                    await _db.TbUnits.AddAsync(newUnit).ConfigureAwait(false);
                     await _db.SaveChangesAsync().ConfigureAwait(false);
 
                 }

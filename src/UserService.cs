@@ -321,14 +321,14 @@ public override async Task<UserRequest> GetUserById(UserLookupModel request, Ser
                   .ConfigureAwait(false);
    
    
-               UsersList list1 = new UsersList();
+               UsersList usersList = new UsersList();
 
                foreach (UsersModel user in list)
                {
-                   list1.Users.Add(user);
+                   usersList.Users.Add(user);
                }
 
-               return list1;
+               return usersList;
     }
     
     [Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
