@@ -360,8 +360,8 @@ namespace RMS.GrpcService.Services
                 {
                     MaxResults = request.MaxResults != null ? request.MaxResults : AppConstants.DefaultMaxResult,
                     AccountType = !string.IsNullOrWhiteSpace(request.AccountType) ? request.AccountType : null,
-                    AccountId = !string.IsNullOrWhiteSpace(request.AccountId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.AccountId) : (string?)null,
-                    ResidenceId = !string.IsNullOrWhiteSpace(request.ResidenceId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.ResidenceId) : (string?)null,
+                    AccountId = !string.IsNullOrWhiteSpace(request.AccountId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.AccountId) : null,
+                    ResidenceId = !string.IsNullOrWhiteSpace(request.ResidenceId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.ResidenceId) : null,
                 };
 
                 var checkpoints = await checkpoint.GetAllCheckpointsAsync();
@@ -422,8 +422,8 @@ namespace RMS.GrpcService.Services
                 }
                 var checkpoint = new CheckpointModel();
 
-                int pageSize = request.PageSize > 0 ? Convert.ToInt32(request.PageSize) : 100;
-                int currentPage = request.CurrentPage > 0 ? Convert.ToInt32(request.CurrentPage) : 1;
+                int pageSize = request.PageSize > 0 ? request.PageSize : 100;
+                int currentPage = request.CurrentPage > 0 ? request.CurrentPage : 1;
                 ResidenceType residenceType = Utility.Enums.ResidenceType.Null;
 
                 if (request.ResidenceType != null)
@@ -467,15 +467,15 @@ namespace RMS.GrpcService.Services
                 }
 
                 var checkpointvisits = await checkpoint.GetAllVisitsAsyncFilter(pageSize, currentPage,
-                    residenceId: !string.IsNullOrWhiteSpace(request.ResidenceId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.ResidenceId) : (string?)null,
-                    blockId: !string.IsNullOrWhiteSpace(request.BlockId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.BlockId) : (string?)null,
-                    sectorId: !string.IsNullOrWhiteSpace(request.SectorId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.SectorId) : (string?)null,
-                    accountId: !string.IsNullOrWhiteSpace(request.AccountId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.AccountId) : (string?)null,
+                    residenceId: !string.IsNullOrWhiteSpace(request.ResidenceId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.ResidenceId) : null,
+                    blockId: !string.IsNullOrWhiteSpace(request.BlockId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.BlockId) : null,
+                    sectorId: !string.IsNullOrWhiteSpace(request.SectorId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.SectorId) : null,
+                    accountId: !string.IsNullOrWhiteSpace(request.AccountId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.AccountId) : null,
                     createdById: null,
                     unitId: null,
                     checkpointId: null,
                     accountType: !string.IsNullOrWhiteSpace(request.AccountType) ? (AccountType)Enum.Parse(typeof(AccountType), request.AccountType) : null,
-                    unitNumber: !string.IsNullOrWhiteSpace(request.UnitNumber) ? request.UnitNumber : (string?)null,
+                    unitNumber: !string.IsNullOrWhiteSpace(request.UnitNumber) ? request.UnitNumber : null,
                     residenceType: residenceType != 0 ? residenceType : null,
                     isActive: true,
                     startTime: StrLib.ParseDateTimePerfectly(request.StartTime),
@@ -566,7 +566,7 @@ namespace RMS.GrpcService.Services
                 {
                     MaxResults = request.MaxResults != null ? request.MaxResults : AppConstants.DefaultMaxResult,
                     AccountType = !string.IsNullOrWhiteSpace(request.AccountType) ? request.AccountType : null,
-                    AccountId = !string.IsNullOrWhiteSpace(request.AccountId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.AccountId) : (string?)null
+                    AccountId = !string.IsNullOrWhiteSpace(request.AccountId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.AccountId) : null
                 };
 
                 var checkpointvisits = await checkpoint.GetAllVisitsAsync();

@@ -231,7 +231,7 @@ namespace RMS.GrpcService.Services
                 var commitee = new CommiteeModel
                 {
                     MaxResults = request.MaxResults != null ? request.MaxResults : AppConstants.DefaultMaxResult,
-                    ResidenceId = !string.IsNullOrWhiteSpace(request.ResidenceId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.ResidenceId) : (string?)null
+                    ResidenceId = !string.IsNullOrWhiteSpace(request.ResidenceId) ? PRIRIMEX.SERVICE.Cipher.Decrypt(request.ResidenceId) : null
                 };
 
                 var commitees = await commitee.GetAllCommiteesAsync();

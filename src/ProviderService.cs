@@ -62,7 +62,7 @@ public class ProviderService : RpcSerProvider.RpcSerProviderBase
     [Microsoft.AspNetCore.Authorization.Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin,User,Technician")]
     public override async Task<SerProvidersList> GetAllSerProviders(ResSerProviderLookupModel request, ServerCallContext context)
     {
-        return await new Implementation.ProviderService().GetAllSerProvidersAsync(request.ResidenceId, request.IsFeatured!=null?(bool)request.IsFeatured:null,(ServiceType?)request.ServiceType);
+        return await new Implementation.ProviderService().GetAllSerProvidersAsync(request.ResidenceId, request.IsFeatured,(ServiceType?)request.ServiceType);
     }
     [Microsoft.AspNetCore.Authorization.Authorize(Roles = "SuperAdministrator,Administrator,ManagementAdmin")]
     public async override Task<SerProviderResponse> DeleteSerProvider(SerProviderLookupModel request, ServerCallContext context)
