@@ -15,7 +15,6 @@ namespace RMS.GrpcService.Services
         public override async Task<ComplaintResponse> InsertComplaint(ComplaintRequest request, ServerCallContext context)
         {
             LookupTypes status = LookupTypes.Open;
-            int year;
             var complaintLookup = new ComplaintLookupModel();
             var getcomplaints = await complaintLookup.GetAllComplaintsAsync();
             string complaintNo;
@@ -23,8 +22,7 @@ namespace RMS.GrpcService.Services
             {
                 if(getcomplaints.Rows.Count > 0)
                 {
-                    year = DateTime.UtcNow.Year;
-                    complaintNo = "CN" + year + (getcomplaints.Rows.Count + 1);
+                    complaintNo = "CN" + DateTime.UtcNow.Year + (getcomplaints.Rows.Count + 1);
                 }
                 else
                 {
